@@ -701,9 +701,7 @@ namespace WfrLib
 							iRC = assemblyName.Version.Minor;
 							break;
 						case 3:
-							// MajorRevision and MinorRevision are the high and low 16 bits of
-							// Revision; for example, Revision 65539 gives 1 and 3.
-							iRC = assemblyName.Version.MajorRevision;
+							iRC = assemblyName.Version.Build;
 							break;
 						case 4:
 							iRC = assemblyName.Version.MinorRevision;
