@@ -1,5 +1,6 @@
 // WfrLib's example: Example.exe <input file> <CSV file> <output PDF>
 using System;
+using System.Windows.Forms;
 using WfrLib;
 
 static class Program
@@ -17,6 +18,15 @@ static class Program
 			server.SetVariable("title", "Example");
 			int iRC = server.PdfOut(args[2]);
 			Console.WriteLine("PdfServer.PdfOut: {0} {1}", iRC, server.GetLastErrorMsg());
+		}
+		using (Preview preview = Preview.CreateObject())
+		using (Form form = new Form())
+		{
+			preview.SetErrorMode(0);
+			Console.WriteLine("Preview.Open: {0}", preview.Open(args[0]));
+			Console.WriteLine("Preview.Import: {0}", preview.Import("data", TYPE_CSV, args[1]));
+			Console.WriteLine("Preview.ShowDialog: {0}", preview.ShowDialog(form));
+			Console.WriteLine("Preview.PrintOut: {0}", preview.PrintOut(form));
 		}
 	}
 }
