@@ -5,7 +5,7 @@ using WfrLib;
 
 static class Program
 {
-	// The data type of a CSV file in Import (@TYPE_CSV).
+	// The data type passed to Import for the CSV file; the stand-ins read any type as CSV.
 	const int TYPE_CSV = 2;
 
 	static void Main(string[] args)

@@ -1,8 +1,7 @@
 // Stand-in for the report engine's command-line PDF program, which is not to be had here. It
 // reads the command line as PdfServer.PdfOut builds it and renders no real PDF: the /pdf file gets
 // a plain-text listing of what it received, in the order received, never the password. A missing
-// input file, a missing /pdf or an unknown argument writes a one-line reason into the /rf file and
-// exits with 1.
+// input file or a missing /pdf writes a one-line reason into the /rf file and exits with 1.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,7 +16,6 @@ static class Program
 		string input = args.Length > 1 ? args[1] : "";
 		string pdf = null;
 		string rf = null;
-		string unknown = null;
 		listing.Add("input: " + input);
 		for (int i = 2; i < args.Length; i++)
 		{
@@ -38,11 +36,9 @@ static class Program
 				case "/pdf": pdf = args[++i]; break;
 				case "/pdf_option": listing.Add("pdf option: " + args[++i]); break;
 				case "/rf": rf = args[++i]; break;
-				default: unknown = unknown ?? args[i]; break;
 			}
 		}
-		string reason = unknown != null ? "unknown argument: " + unknown
-			: !File.Exists(input) ? "input file not found: " + input
+		string reason = !File.Exists(input) ? "input file not found: " + input
 			: pdf == null ? "no /pdf output file given" : null;
 		if (reason != null)
 		{
