@@ -368,10 +368,10 @@ namespace WfrLib
 					iRC = wfrPdf.Import(name, type, info1, info2, option  , image_folder);
 					break;
 				case ExecuteMode.Command:
-					// Unlike the COM path, info1, info2 and option must not be null here; Replace
-					// on null throws NullReferenceException, and only image_folder goes through
-					// the null-tolerant EscapeArg.
-					m_cmdArgs	+= string.Format("/d \"{0}\" {1} \"{2}\" \"{3}\" \"{4}\" \"{5}\" ", name.Replace("\"", "\"\""), type, info1.Replace("\"", "\"\""), info2.Replace("\"", "\"\""), option.Replace("\"", "\"\""), EscapeArg(image_folder));
+					// Unlike the COM path, info1 and option must not be null here; Replace on
+					// null throws NullReferenceException, and only info2 and image_folder go
+					// through the null-tolerant EscapeArg.
+					m_cmdArgs	+= string.Format("/d \"{0}\" {1} \"{2}\" \"{3}\" \"{4}\" \"{5}\" ", name.Replace("\"", "\"\""), type, info1.Replace("\"", "\"\""), EscapeArg(info2), option.Replace("\"", "\"\""), EscapeArg(image_folder));
 					iRC = 0;
 					break;
 				default:
@@ -982,11 +982,12 @@ namespace WfrLib
 					}
 					finally
 					{
-						// This overwrites any read error caught above with PdfOut's result, so a
-						// failed read after a successful PdfOut ends with code 0 and a null
-						// buffer.
-						nErrorCode = m_errorCode;
-						sErrorMessage = m_errorMessage;
+						// A read error caught above is kept; otherwise PdfOut's result is taken.
+						if(nErrorCode==0)
+						{
+							nErrorCode = m_errorCode;
+							sErrorMessage = m_errorMessage;
+						}
 						if(_tmpFile!=null && _tmpFile.Length>0)
 						{
 							try
@@ -1216,8 +1217,8 @@ namespace WfrLib
 					break;
 				case ExecuteMode.Command:
 					// Command mode passes the two scripts as two extra quoted arguments of the
-					// same /d option instead of separate calls; both must be non-null.
-					m_cmdArgs	+= string.Format("/d \"{0}\" {1} \"{2}\" \"{3}\" \"{4}\" \"{5}\" \"{6}\" \"{7}\" ", name.Replace("\"", "\"\""), type, info1.Replace("\"", "\"\""), info2.Replace("\"", "\"\""), option.Replace("\"", "\"\""), EscapeArg(image_folder), script_where.Replace("\"", "\"\""), script_order.Replace("\"", "\"\""));
+					// same /d option instead of separate calls; a null script passes as empty.
+					m_cmdArgs	+= string.Format("/d \"{0}\" {1} \"{2}\" \"{3}\" \"{4}\" \"{5}\" \"{6}\" \"{7}\" ", name.Replace("\"", "\"\""), type, info1.Replace("\"", "\"\""), EscapeArg(info2), option.Replace("\"", "\"\""), EscapeArg(image_folder), EscapeArg(script_where), EscapeArg(script_order));
 					iRC = 0;
 					break;
 				default:
@@ -1282,10 +1283,13 @@ namespace WfrLib
 			{
 				// Reads the 32-bit view of HKLM; a missing key makes regKey null, which the catch
 				// turns into "logging off".
-				RegistryKey regKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32)
-							.OpenSubKey(@"SOFTWARE\ELRIRIO DESIGN\Wonderful Report 2016 PDF Server");
-				string sFolder = (string)regKey.GetValue("LogFolder");
-				m_logOption = (string)regKey.GetValue("LogOption");
+				string sFolder;
+				using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
+				using (RegistryKey regKey = baseKey.OpenSubKey(@"SOFTWARE\ELRIRIO DESIGN\Wonderful Report 2016 PDF Server"))
+				{
+					sFolder = (string)regKey.GetValue("LogFolder");
+					m_logOption = (string)regKey.GetValue("LogOption");
+				}
 				if(sFolder!=null && sFolder.Length>0)
 				{
 					Assembly assembly = Assembly.GetExecutingAssembly();

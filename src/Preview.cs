@@ -208,14 +208,13 @@ namespace WfrLib
             throw new Exception(GetLastErrorMsg());
         }
         /// <summary>
-        /// Used for calls whose result is a count, id or index, not a status. Negative results are
-        /// returned unchanged and never throw. A non-negative result can still throw when exception
-        /// mode is on and the engine holds a nonzero last error code, so a stale error code makes a
-        /// valid value raise.
+        /// Used for calls whose result is a count, id or index, not a status. Non-negative results
+        /// are returned unchanged. A negative result throws when exception mode is on and the
+        /// engine holds a nonzero last error code.
         /// </summary>
         int ErrorResultMinus(int nResult)
         {
-            if (nResult < 0)
+            if (nResult >= 0)
             {
                 return nResult;
             }
@@ -357,8 +356,8 @@ namespace WfrLib
             return value;
         }
         /// <summary>
-        /// Returns a data id used by the data accessors below. A negative value comes back without
-        /// an exception.
+        /// Returns a data id used by the data accessors below. A negative value throws in exception
+        /// mode.
         /// </summary>
         public int GetDataId(string name, bool initialize)
         {
@@ -387,8 +386,8 @@ namespace WfrLib
             return ErrorResultMinus(Wfr_GetDataCountY(wfr_obj, data_id));
         }
         /// <summary>
-        /// A negative result is returned unchanged, never as an exception, so callers must test for
-        /// it.
+        /// A negative result throws in exception mode; in code mode it is returned unchanged, so
+        /// callers must test for it.
         /// </summary>
         public int SearchDataX(int data_id, string field_name)
         {

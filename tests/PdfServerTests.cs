@@ -47,8 +47,10 @@ namespace WfrLib.Tests
 			using (PdfServer server = PdfServer.CreateObject("Command"))
 			{
 				Assert.Equal(0, server.Open(m_input, "user", "secret"));
-				server.Import("d1", 1, "a.csv");
-				server.Import2("d2", 2, "b.csv", "", "", "", "where", "order");
+				// CSV and XML data take null as info2, and Import2 takes null for no script.
+				server.Import("d1", 1, "a.csv", null);
+				server.Import2("d2", 2, "b.csv", null, "", "", "where", "order");
+				server.Import2("d3", 2, "c.csv", null, "", "", null, null);
 				server.SetVariable("v", "1");
 				server.SetOption("o", "2");
 				server.SetFontFile("f.ttf");
@@ -60,6 +62,7 @@ namespace WfrLib.Tests
 				"user: user",
 				"data: d1 | 1 | a.csv |  |  | ",
 				"data: d2 | 2 | b.csv |  |  |  | where | order",
+				"data: d3 | 2 | c.csv |  |  |  |  | ",
 				"variable: v=1",
 				"option: o=2",
 				"font: f.ttf",

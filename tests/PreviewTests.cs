@@ -83,9 +83,11 @@ namespace WfrLib.Tests
 			m_preview.Export("items", 2, exported);
 			Assert.Equal(m_preview.ExportStr("items"), File.ReadAllText(exported));
 			Assert.ThrowsAny<Exception>(() => m_preview.GetDataValue(id, 2, 0));
-			// A negative id or index comes back without an exception.
-			Assert.True(m_preview.GetDataId("unknown", false) < 0);
-			Assert.True(m_preview.SearchDataX(id, "unknown") < 0);
+			// A negative id or index throws, or comes back as the code in error mode 0.
+			Exception e = Assert.ThrowsAny<Exception>(() => m_preview.SearchDataX(id, "unknown"));
+			Assert.Equal("no field is called: unknown", e.Message);
+			m_preview.SetErrorMode(0);
+			Assert.Equal(-3, m_preview.GetDataId("unknown", false));
 		}
 
 		[Fact]
