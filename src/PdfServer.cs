@@ -805,20 +805,20 @@ namespace WfrLib
 		//--------------------------------------------
 		public string GetInfo(string info_name)
 		{
-			string	iRC = null;
+			string	val = null;
 			m_errorCode		= 0;
 			m_errorMessage	= "";
 			switch(m_executeMode)
 			{
 				case ExecuteMode.Com:
-					iRC = wfrPdf.GetInfo(info_name);
+					val = wfrPdf.GetInfo(info_name);
 					break;
 				case ExecuteMode.Command:
 				default:
 					SetError(-12, "Not supported GetInfo()");
 					break;
 			}
-			return	iRC;
+			return	val;
 		}
 		//--------------------------------------------
 		/// <summary>
