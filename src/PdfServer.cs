@@ -848,9 +848,9 @@ namespace WfrLib
 					sTmpFile = GetTempFilePath("WfrLib_", ".tmp");
 					// The collected arguments sit between the leading switch and the output
 					// options, so the output file always comes last.
-					string m_cmdPdfArgs = string.Format("/2021 {0}/pdf \"{1}\" /pdf_option \"{2}\" /rf \"{3}\"", m_cmdArgs, EscapeArg(file), option.Replace("\"", "\"\""), sTmpFile);
+					string sCmdPdfArgs = string.Format("/2021 {0}/pdf \"{1}\" /pdf_option \"{2}\" /rf \"{3}\"", m_cmdArgs, EscapeArg(file), option.Replace("\"", "\"\""), sTmpFile);
 
-					string sLogArgs = m_cmdPdfArgs;
+					string sLogArgs = sCmdPdfArgs;
 					if (m_passwdArg != null && m_passwdArg.Length > 0)
 					{
 						// Only the password text is replaced in the logged copy; the real
@@ -863,7 +863,7 @@ namespace WfrLib
 						// The executable is located through the process's working directory and
 						// PATH; a start failure goes to the catch as -1 with the exception
 						// message.
-						using (Process p = Process.Start("wfr2016pdfs.exe", m_cmdPdfArgs))
+						using (Process p = Process.Start("wfr2016pdfs.exe", sCmdPdfArgs))
 						{
 							// Waits without a timeout; a hung engine process blocks this call
 							// indefinitely.
