@@ -1238,7 +1238,6 @@ namespace WfrLib
 		//--------------------------------------------
 		public string GetTempFilePath(string baseString, string extString)
 		{
-			string ret;
 			m_tmpFile_no = m_tmpFile_no + 1;
 			if( m_tmpFile_no > 999)
 			{
@@ -1247,8 +1246,7 @@ namespace WfrLib
 			// Uniqueness relies on millisecond time, thread id and a counter of at most 999 per
 			// instance; another instance or process on the same thread id within the same
 			// millisecond can produce the same name.
-			ret = Path.GetTempPath() + string.Format("{0}_", baseString) + DateTime.Now.ToString("yyyyMMddHHmmssfff_") + string.Format("{0}_{1:###}", Thread.CurrentThread.ManagedThreadId, m_tmpFile_no) + extString;
-			return ret;
+			return Path.GetTempPath() + string.Format("{0}_", baseString) + DateTime.Now.ToString("yyyyMMddHHmmssfff_") + string.Format("{0}_{1:###}", Thread.CurrentThread.ManagedThreadId, m_tmpFile_no) + extString;
 		}
 
 		private static string EscapeArg(string value)
